@@ -1,3 +1,5 @@
+using RallaLix.Browser;
+
 internal static class ApplicationConfiguration
 {
     public static void Initialize()

@@ -103,9 +103,9 @@ public sealed class Converter
         if (localPath)
         {
             string abs = Path.GetFullPath(a);
-            // Ровно file:/D:/... (одна косая после двоеточия).
+            // Ровно file:/D:/... (одна косая после двоеточия); a path without a drive stays file:///tmp/...
             string uri = new Uri(abs).AbsoluteUri;
-            return uri.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) ? "file:/" + uri[8..] : uri;
+            return uri.StartsWith("file:///", StringComparison.OrdinalIgnoreCase) && uri.Length > 9 && uri[9] == ':' ? "file:/" + uri[8..] : uri;
         }
         return "http://" + a;
     }

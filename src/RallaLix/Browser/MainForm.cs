@@ -102,7 +102,7 @@ public sealed class MainForm : Form
         var win = settings.Window;
         // A negative stored position means none was saved, so the window is centred.
         StartPosition = win.X >= 0 && win.Y >= 0 ? FormStartPosition.Manual : FormStartPosition.CenterScreen;
-        Bounds = new Rectangle(Math.Max(0, win.X), Math.Max(0, win.Y), Math.Max(400, win.Width), Math.Max(300, win.Height));
+        Bounds = new Rectangle(Math.Max(0, win.X), Math.Max(0, win.Y), Math.Max(400, win.W), Math.Max(300, win.H));
         // A saved position on a screen that is no longer attached would put the window out of
         // sight, so it is centred instead.
         if (StartPosition == FormStartPosition.Manual && !Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(Bounds)))
@@ -598,7 +598,11 @@ public sealed class MainForm : Form
             // Only written files are recorded for deletion when the window closes.
             tempFiles.Add(target);
             Log($"{target} written in {clock.ElapsedMilliseconds}ms.");
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            // Mono's shell execute refuses a plain file, so there xdg-open opens it.
+            if (Type.GetType("Mono.Runtime") != null)
+                Process.Start("xdg-open", "\"" + target + "\"");
+            else
+                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
         }
         catch (Exception e)
         {

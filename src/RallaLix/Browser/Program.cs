@@ -21,8 +21,9 @@ public static class Program
     {
         // Attaches to the parent process console so the console output of this Windows Forms app
         // is visible; the result is ignored, so a start without a parent console just writes
-        // nowhere.
-        AttachConsole(-1); // allow writing to the console of the parent process
+        // nowhere. Elsewhere (Mono) there is no kernel32 and the console is the parent's already.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            AttachConsole(-1); // allow writing to the console of the parent process
         var settingsFile = "pd4browser.properties";
         string? fontsOverride = null;
         var positional = new List<string>();
