@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -60,13 +61,24 @@ public sealed class Scratch : IDisposable
     }
 }
 
-/// <summary>Windows on a thread of their own, as the program's UI thread.</summary>
+/// <summary>Windows on one thread of their own, as the program's UI thread (Mono's Windows Forms
+/// marshals to the first thread that used it).</summary>
 public static class Ui
 {
+    private static readonly BlockingCollection<Action> Work = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static void Run(Action body)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             // Closes the message boxes that the program shows, as a user would.
             using var closer = new System.Windows.Forms.Timer { Interval = 200 };
@@ -76,11 +88,9 @@ public static class Ui
                     f.Close();
             };
             closer.Start();
-            try { body(); } catch (Exception e) { error = e; }
+            try { body(); } catch (Exception e) { error = e; } finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (error != null)
             ExceptionDispatchInfo.Capture(error).Throw();
     }
