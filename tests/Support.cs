@@ -74,6 +74,18 @@ public static class Ui
         thread.Start();
     }
 
+    /// <summary>Answers a dialog instead of closing it, when it returns true.</summary>
+    public static Func<Form, bool>? Answer { get; set; }
+
+    public static IEnumerable<Control> All(Control parent)
+        => parent.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    public static bool Press(Control parent, string button)
+    {
+        All(parent).OfType<Button>().Single(b => b.Text == button).PerformClick();
+        return true;
+    }
+
     public static void Run(Action body)
     {
         Exception? error = null;
@@ -84,11 +96,14 @@ public static class Ui
             using var closer = new System.Windows.Forms.Timer { Interval = 200 };
             closer.Tick += (_, _) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f is not FontsToolForm).ToList())
-                    f.Close();
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    if (Answer?.Invoke(f) != true)
+                        f.Close();
+                }
             };
             closer.Start();
-            try { body(); } catch (Exception e) { error = e; } finally { done.Set(); }
+            try { body(); } catch (Exception e) { error = e; } finally { Answer = null; done.Set(); }
         });
         done.Wait();
         if (error != null)
