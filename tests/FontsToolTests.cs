@@ -38,6 +38,7 @@ public class FontsToolTests
             var mapping = JavaProperties.Load(used!);
             Assert.Equal("DejaVuSans-Bold.ttf", mapping["DejaVu Sans Bold"]);
             Assert.Equal(fonts, mapping["font.dir.location"]);
+            File.Delete(used!);
             form.Close();
         });
     }
