@@ -9,7 +9,7 @@ namespace RallaLix.Engine.Fonts;
 
 public static class FontCache
 {
-    public const string MappingFileName = "pd4fonts.properties";
+    private const string MappingFileName = "pd4fonts.properties";
 
     /// <summary>Writes the mapping of the fonts in <paramref name="fontDir"/> to pd4fonts.properties in
     /// <paramref name="location"/> (the font folder where it is null), naming the font folder in

@@ -11,8 +11,8 @@ public static class FrameworkGaps
 
     extension(TextBox box)
     {
-        /// <summary>.NET Framework's TextBox shows no placeholder; the text is kept only.</summary>
-        public string PlaceholderText { get => box.AccessibleDescription ?? ""; set => box.AccessibleDescription = value; }
+        /// <summary>.NET Framework's TextBox shows no placeholder.</summary>
+        public string PlaceholderText { get => ""; set { } }
     }
 
     extension(FolderBrowserDialog dialog)
