@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 
 namespace RallaLix.Browser.Tests;
@@ -40,6 +41,26 @@ public class FontsToolTests
             Assert.Equal(fonts, mapping["font.dir.location"]);
             File.Delete(used!);
             form.Close();
+        });
+    }
+
+    [Fact]
+    public void AFolderPickedWhileIndexingIsIndexedWhenItEnds()
+    {
+        using var scratch = new Scratch();
+        string fonts = Fonts.Copy(scratch.Dir), slow = Directory.CreateDirectory(Path.Combine(scratch.Dir, "slow")).FullName;
+        // A named pipe as a font file keeps the indexing of its folder busy until it is written to.
+        Process.Start("mkfifo", Path.Combine(slow, "slow.ttf"))!.WaitForExit();
+        var settings = scratch.Settings("dir.last.fonts=" + fonts + "\n");
+        Ui.Run(() =>
+        {
+            using var tool = new FontsToolForm(settings, slow);
+            tool.Show();
+            Ui.WaitFor(() => Ui.Get<ProgressBar>(tool, "busy").Visible, "the indexing");
+            Ui.Answer = dialog => dialog.Text == "Browse For Folder" && Ui.Press(dialog, "OK");
+            Ui.Call(tool, "ChooseFolder");
+            File.WriteAllText(Path.Combine(slow, "slow.ttf"), "");
+            Ui.WaitFor(() => Indexed(tool) && Ui.Get<TextBox>(tool, "list").Text.Contains("location: " + fonts), "the index of the folder picked");
         });
     }
 

@@ -169,7 +169,7 @@ public sealed class FontsToolForm : Form
     private async Task Index()
     {
         // busy.Visible acts as the re-entry guard: a second Enter or click while indexing does
-        // nothing.
+        // nothing; a folder picked meanwhile is indexed when the running work ends.
         if (fontDir is null || busy.Visible)
         {
             return;
@@ -212,6 +212,8 @@ public sealed class FontsToolForm : Form
         {
             busy.Visible = false;
             UpdateState();
+            if (fontDir != dir)
+                _ = Index();
         }
     }
 
@@ -340,6 +342,8 @@ public sealed class FontsToolForm : Form
         {
             busy.Visible = false;
             UpdateState();
+            if (fontDir != dir)
+                _ = Index();
         }
     }
 
