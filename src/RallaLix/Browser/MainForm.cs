@@ -35,7 +35,8 @@ public sealed class MainForm : Form
     private string? loadedUrl;           // address the prepared document was read from
     private bool needReload;              // the document must be read again (address or layout changed)
     private bool rendering, pending;
-    private volatile ELBEVIO? running;     // the long-running conversion that can be cancelled
+    private volatile ELBEVIO? running;     // the preview's long-running conversion that can be cancelled
+    private volatile ELBEVIO? exportRunning; // the export's conversion; Cancel stops it first
     private int pageIndex;               // page shown and exported; starts with 0
     private int totalPages;
     private int lastHtmlWidth;
@@ -506,7 +507,8 @@ public sealed class MainForm : Form
             pageView.Page = null;
             return;
         }
-        using var stream = new MemoryStream(png);
+        // The stream is not disposed: the bitmap reads from it for as long as it lives.
+        var stream = new MemoryStream(png);
         var bmp = new Bitmap(stream);
         // Pixels per point follow from the bitmap width against the page width in points, e.g. a
         // 1190 px bitmap of a 595 pt page gives 2 px/pt.
@@ -562,7 +564,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            running?.Terminate();
+            (exportRunning ?? running)?.Terminate();
         }
         catch (Exception e)
         {
@@ -594,7 +596,7 @@ public sealed class MainForm : Form
         try
         {
             // The export reports its document through the callback so Cancel can stop it.
-            await Task.Run(() => conv.Export(url, htmlWidth, format, target, OnProgress, pd => running = pd));
+            await Task.Run(() => conv.Export(url, htmlWidth, format, target, OnProgress, pd => exportRunning = pd));
             // Only written files are recorded for deletion when the window closes.
             tempFiles.Add(target);
             Log($"{target} written in {clock.ElapsedMilliseconds}ms.");
@@ -610,7 +612,7 @@ public sealed class MainForm : Form
         }
         finally
         {
-            running = null;
+            exportRunning = null;
             exporting = false;
             renderButton.Enabled = true;
             progress.Value = 0;
