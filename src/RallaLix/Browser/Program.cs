@@ -24,7 +24,7 @@ public static class Program
         // nowhere. Elsewhere (Mono) there is no kernel32 and the console is the parent's already.
         if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             AttachConsole(-1); // allow writing to the console of the parent process
-        var settingsFile = "pd4browser.properties";
+        var settingsFile = BrowserSettings.DefaultFileName;
         string? fontsOverride = null;
         var positional = new List<string>();
         for (var i = 0; i < args.Length; i++)
@@ -67,8 +67,8 @@ public static class Program
             conv = new Converter(settings) { FontsOverride = fontsOverride };
             // Reading these properties makes them throw FormatException here, inside the try,
             // instead of later while the window runs.
-            var _ = settings.Window; // touch to surface any parse errors early
-            var __ = settings.LogLevel;
+            _ = settings.Window; // touch to surface any parse errors early
+            _ = settings.LogLevel;
         }
         catch (FormatException e)
         {
@@ -76,7 +76,7 @@ public static class Program
             // With two positional arguments the run has no window, so the error goes to the
             // console only and no message box is shown.
             if (positional.Count < 2)
-                System.Windows.Forms.MessageBox.Show(e.Message, "ELBEVIO Converter", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show(e.Message, "ELBEVIO Converter", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
 
@@ -85,7 +85,7 @@ public static class Program
             return ConvertWithoutWindow(settings, conv, positional[0], positional[1]);
 
         ApplicationConfiguration.Initialize();
-        System.Windows.Forms.Application.Run(new MainForm(settings, conv, positional.Count == 1 ? positional[0] : null));
+        Application.Run(new MainForm(settings, conv, positional.Count == 1 ? positional[0] : null));
         return 0;
     }
     private static int WrongUsage(string msg)
@@ -94,7 +94,8 @@ public static class Program
         return 2;
     }
 
-    static int ConvertWithoutWindow(BrowserSettings settings, Converter conv, String address, String output) {
+    static int ConvertWithoutWindow(BrowserSettings settings, Converter conv, string address, string output)
+    {
         var addr = Converter.NormalizeAddress(address);
         var width = conv.HtmlWidthFor(settings.UserSpaceWidth);
         Console.WriteLine($"{addr} -> {output} (HTML width {width}px)");
@@ -115,15 +116,15 @@ public static class Program
         }
     }
 
-    static int ConfigureFonts(String fontDir, String? location)
+    static int ConfigureFonts(string fontDir, string? location)
     {
         try
         {
             FontCache.GenerateFontPropertiesFile(fontDir, location, null, 0, true);
             // if there are no browser settings yet, create them pointing at the generated mapping
-            if (!File.Exists("pd4browser.properties"))
+            if (!File.Exists(BrowserSettings.DefaultFileName))
             {
-                var s = BrowserSettings.Load("pd4browser.properties");
+                var s = BrowserSettings.Load(BrowserSettings.DefaultFileName);
                 // Prefers the mapping file location when one was given, otherwise the scanned
                 // directory.
                 s.FontsDir = location ?? fontDir;
