@@ -62,8 +62,8 @@ public sealed class MainForm : Form
         renderButton = new ToolStripButton("Render") { Font = new Font("Segoe UI", 9f, FontStyle.Bold) };
         viewport = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = SystemColors.AppWorkspace };
         pageView = new PageView();
-        hRuler = new Ruler(false) { Dock = DockStyle.Top, Height = 20 };
-        vRuler = new Ruler(true) { Dock = DockStyle.Left, Width = 20 };
+        hRuler = new Ruler(false) { Dock = DockStyle.Top, Height = Ruler.Thickness };
+        vRuler = new Ruler(true) { Dock = DockStyle.Left, Width = Ruler.Thickness };
         formatLabel = new ToolStripStatusLabel();
         widthLabel = new ToolStripStatusLabel { AutoSize = false, Width = 60, TextAlign = ContentAlignment.MiddleRight };
         marginsLabel = new ToolStripStatusLabel();
@@ -78,8 +78,8 @@ public sealed class MainForm : Form
         BuildStatusBar();
 
         // ruler corner
-        var corner = new Panel { BackColor = hRuler.BackColor, Width = 20, Height = 20 };
-        var rulerRow = new Panel { Dock = DockStyle.Top, Height = 20 };
+        var corner = new Panel { BackColor = hRuler.BackColor, Width = Ruler.Thickness, Height = Ruler.Thickness };
+        var rulerRow = new Panel { Dock = DockStyle.Top, Height = Ruler.Thickness };
         hRuler.Dock = DockStyle.Fill;
         corner.Dock = DockStyle.Left;
         rulerRow.Controls.Add(hRuler);
@@ -211,11 +211,11 @@ public sealed class MainForm : Form
     private int PreviewWidth()
     {
         // The scroll bar width is reserved only while it is hidden, so the HTML width stays the
-        // same when it appears or disappears; 24, 4 and 8 leave room for the page background and
-        // gaps.
+        // same when it appears or disappears; the page's padding and shadow and 8 px of gaps are
+        // left free.
         int scrollBar = viewport.VerticalScroll.Visible ? 0 : SystemInformation.VerticalScrollBarWidth;
         // Never below 100 so a tiny window still yields a usable width.
-        return Math.Max(100, viewport.ClientSize.Width - scrollBar - 24 - 4 - 8);
+        return Math.Max(100, viewport.ClientSize.Width - scrollBar - PageView.Pad * 2 - PageView.ShadowSize - 8);
     }
 
     /// <summary>Centres the page horizontally, leaves it at the left when it's wider than the content area.</summary>
@@ -429,7 +429,6 @@ public sealed class MainForm : Form
         {
             (byte[]? png, int total, int index) result = await Task.Run(() =>
             {
-                ELBEVIO pd;
                 if (reload)
                 {
                     Log("reading " + url);
@@ -443,10 +442,9 @@ public sealed class MainForm : Form
                     previewPd = fresh;
                     loadedUrl = url;
                 }
-                pd = previewPd!;
+                ELBEVIO pd = previewPd!;
                 running = pd;
-                int total;
-                byte[]? png = RenderPage(pd, htmlWidth, index, out total);
+                byte[]? png = RenderPage(pd, htmlWidth, index, out int total);
                 // After a reload or a narrower width the requested page can lie past the end; the
                 // last page is rendered instead, e.g. page 7 of a document that now has 5 pages
                 // shows page 5.
@@ -514,13 +512,12 @@ public sealed class MainForm : Form
         // 1190 px bitmap of a 595 pt page gives 2 px/pt.
         float pxPerPt = bmp.Width / conv.PageSize().Width;
         var (left, top, right, bottom) = conv.MarginsPt();
-        // Despite its name this is in bitmap pixels: the page width minus both margins converted
-        // to pixels.
-        float contentWidthPt = bmp.Width - (left + right) * pxPerPt;
+        // The page width minus both margins, in bitmap pixels.
+        float contentWidthPx = bmp.Width - (left + right) * pxPerPt;
         pageView.ContentOrigin = new Point((int)Math.Round(left * pxPerPt), (int)Math.Round(top * pxPerPt));
         // HTML pixels per bitmap pixel inside the content area; with 1000 px HTML width and 1000
         // px content the scale is 1. Falls back to 1 when the margins leave no content width.
-        pageView.HtmlScale = contentWidthPt > 0 ? htmlWidth / contentWidthPt : 1f;
+        pageView.HtmlScale = contentWidthPx > 0 ? htmlWidth / contentWidthPx : 1f;
         hRuler.HtmlScale = vRuler.HtmlScale = pageView.HtmlScale;
         hRuler.Extent = htmlWidth;
         // The vertical extent is the content height below and above the margins, converted into

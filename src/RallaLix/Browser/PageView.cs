@@ -6,7 +6,6 @@ namespace RallaLix.Browser;
 public sealed class PageView : Control
 {
     public const int Pad = 12;
-    private const int Shadow = 4;
     public const int ShadowSize = 4;
 
     private Image? page;
@@ -51,7 +50,7 @@ public sealed class PageView : Control
             // page gives 628x828.
             Size = page is null
                 ? new Size(1, 1)
-                : new Size(page.Width + Pad * 2 + Shadow, page.Height + Pad * 2 + Shadow);
+                : new Size(page.Width + Pad * 2 + ShadowSize, page.Height + Pad * 2 + ShadowSize);
             Invalidate();
             OriginChanged?.Invoke();
         }
@@ -68,7 +67,7 @@ public sealed class PageView : Control
 
         // drop shadow + page + frame
         using (var shadow = new SolidBrush(Color.FromArgb(90, 0, 0, 0)))
-            g.FillRectangle(shadow, Pad + Shadow, Pad + Shadow, page.Width, page.Height);
+            g.FillRectangle(shadow, Pad + ShadowSize, Pad + ShadowSize, page.Width, page.Height);
 
         // Nearest-neighbour keeps the rendered page pixels sharp.
         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
