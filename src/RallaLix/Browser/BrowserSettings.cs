@@ -6,9 +6,9 @@ public sealed record Preset(
     int Number,
     string Dir,
     int? Width,
-    string Label,
-    string Format,
-    string MarginsLtrb,
+    string? Label,
+    string? Format,
+    string? MarginsLtrb,
     bool? Landscape);
 
 /// <summary>pd4browser.properties — Java Properties text.</summary>

@@ -184,11 +184,11 @@ public sealed class Converter
             pd.SetPermissions(s.PermissionsPassword, s.PermissionsMask, s.StrongEncryption ? Constants.AES_256BIT : Constants.AES_128BIT);
         }
 
-        float pageWidth = PageSize().Width - MarginsPt().Left - MarginsPt().Right;
+        float printableWidth = PageSize().Width - MarginsPt().Left - MarginsPt().Right;
         // This sets the pixels per point of printable width that convert header and footer heights
         // from points into HTML pixels. The Math.Max guard keeps the divisor at least 1 when
         // margins swallow the page.
-        float pxPerPt = htmlWidth / Math.Max(1f, pageWidth);
+        float pxPerPt = htmlWidth / Math.Max(1f, printableWidth);
 
         ApplyMark(pd, s.Header, header: true, pxPerPt);
         ApplyMark(pd, s.Footer, header: false, pxPerPt);

@@ -480,9 +480,7 @@ public sealed class JavaProperties
             {
                 i = ReadChar(line, i, key);
             }
-            // C# 'is' binds tighter than &&, so this reads (i < line.Length && line[i] is ' ') or
-            // '\t' or '\f'; the length guard still holds because the constant pattern is evaluated
-            // on the already-read character only when the left side succeeds.
+            // 'or' joins the three patterns of one 'is' test, so the length guard covers them all.
             while (i < line.Length && line[i] is ' ' or '\t' or '\f')
             {
                 i++;
